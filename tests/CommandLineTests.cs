@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MelneRio.Tests {
-	/// <summary>The built CalneLio.exe run with its flags beside a launcher.ini that points at the server stand-in.</summary>
+	/// <summary>The built CalneLio.exe run from a folder of its own, beside a launcher.ini that points at the server stand-in.</summary>
 	public class CommandLineTests {
 		[Fact]
 		public void InstallPutsTheGameTheLauncherAndItsSettingsIntoTheFolder() {

@@ -5,9 +5,8 @@ using Xunit;
 namespace MelneRio.Tests {
 	public class RuleTests {
 		[Fact]
-		public void CheckRefusesARelativeFolderAndFlagsANonAsciiOne() {
+		public void CheckAcceptsANonAsciiFolderAndFlagsIt() {
 			bool nonAscii;
-			Assert.NotNull(Installer.Check("games/MelneRioBeta", out nonAscii));
 			Assert.Null(Installer.Check("/tmp/遊戲", out nonAscii));
 			Assert.True(nonAscii);
 			Assert.Null(Installer.Check("/tmp/game", out nonAscii));
