@@ -194,6 +194,7 @@ namespace MelneRio {
 			}
 			// Repair ignores the remembered hashes, so every file of the right size is hashed
 			// again.
+			cache.Clear();	// also the hashes that an earlier run in this window remembered
 			if (!repair) {
 				LoadCache();
 			}

@@ -42,12 +42,8 @@ namespace MelneRio.Tests {
 				Assert.Equal(good, File.ReadAllText(readme));
 				Assert.True(File.Exists(Path.Combine(dir, "pack", "world map.txt")));
 
-				// Same size and time stamp (touch keeps it to the nanosecond): the cache vouches for the
-				// file, and only a repair hashes it again.
-				string stamp = Path.Combine(dir, "stamp");
-				Process.Start("touch", "-r \"" + readme + "\" \"" + stamp + "\"").WaitForExit();
-				File.WriteAllText(readme, new string('x', good.Length));
-				Process.Start("touch", "-r \"" + stamp + "\" \"" + readme + "\"").WaitForExit();
+				// The cache vouches for the damaged file, and only a repair hashes it again.
+				Lab.Damage(readme);
 				Assert.Equal(0, Lab.Run(dir, "--update-only"));
 				Assert.NotEqual(good, File.ReadAllText(readme));
 				Assert.Equal(0, Lab.Run(dir, "--update-only --repair"));

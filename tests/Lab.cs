@@ -58,6 +58,14 @@ namespace MelneRio.Tests {
 			Process.Start("pkill", "-f " + dir).WaitForExit();
 		}
 
+		/// <summary>Overwrites file with as many other bytes, keeping its time stamp to the nanosecond.</summary>
+		public static void Damage(string file) {
+			string stamp = file + ".stamp";
+			Process.Start("touch", "-r \"" + file + "\" \"" + stamp + "\"").WaitForExit();
+			File.WriteAllText(file, new string('x', (int)new FileInfo(file).Length));
+			Process.Start("touch", "-r \"" + stamp + "\" \"" + file + "\"").WaitForExit();
+		}
+
 		public static string Log(string dir) {
 			string log = Path.Combine(dir, "launcher.log");
 			return File.Exists(log) ? File.ReadAllText(log) : "";

@@ -21,7 +21,7 @@ namespace MelneRio.Tests {
 		}
 
 		[Fact]
-		public void UpdateShowsTheManifestAndStartRunsTheGame() {
+		public void UpdateShowsTheManifestRepairFetchesAgainAndStartRunsTheGame() {
 			using (Server s = new Server()) {
 				string dir = Lab.Temp();
 				File.WriteAllText(Path.Combine(dir, "MelneRio.exe"), "an older game");
@@ -32,7 +32,14 @@ namespace MelneRio.Tests {
 				Assert.Contains("notice one", Get<RichTextBox>(f, "notice").Text);
 				Assert.Contains("notice two", Get<RichTextBox>(f, "notice").Text);
 				Assert.Equal("最新版本：2026.12.14", Get<Label>(f, "version").Text);
-				Assert.True(File.Exists(Path.Combine(dir, "pack", "world map.txt")));
+				string map = Path.Combine(dir, "pack", "world map.txt");
+				string good = File.ReadAllText(Path.Combine(s.Folder, "files", "pack", "world map.txt"));
+
+				// Repair fetches again a damaged file that the cache would vouch for.
+				Lab.Damage(map);
+				Get<LauncherButton>(f, "repair").PerformClick();
+				Lab.Until(() => start.Enabled);
+				Assert.Equal(good, File.ReadAllText(map));
 
 				start.PerformClick();
 				Lab.Until(() => f.IsDisposed && File.Exists(Path.Combine(dir, "game.log")));
