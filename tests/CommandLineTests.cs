@@ -87,7 +87,7 @@ namespace MelneRio.Tests {
 
 			using (Server s = new Server()) {
 				// A download that does not match its entry is tried three times, then given up.
-				File.WriteAllText(Path.Combine(s.Folder, "files", "readme.txt"), new string('x', 49));
+				Lab.Damage(Path.Combine(s.Folder, "files", "readme.txt"));
 				dir = Lab.Launcher(s.Url);
 				Assert.Equal(1, Lab.Run(dir, "--update-only"));
 				Assert.Contains("readme.txt attempt 3: the downloaded file is not the one in the manifest", Lab.Log(dir));
