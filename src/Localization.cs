@@ -32,6 +32,8 @@ namespace MelneRio {
 			}
 			catch (IOException) {
 			}
+			catch (UnauthorizedAccessException) {
+			}
 			string c = CultureInfo.CurrentUICulture.Name.ToLowerInvariant();
 			// zh-TW, zh-HK, zh-MO and zh-Hant give traditional.
 			Simplified = c.StartsWith("zh-cn") || c.StartsWith("zh-sg") || c.StartsWith("zh-hans");

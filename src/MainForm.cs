@@ -491,12 +491,12 @@ namespace MelneRio
                 {
                     // hand off to the installed copy
                     try { Process.Start(new ProcessStartInfo(Path.Combine(updater.Dir, "CalneLio.exe"))
-                                        { WorkingDirectory = updater.Dir }); }
-                    catch (Exception) {}
-                    Close();
+                                        { WorkingDirectory = updater.Dir }); Close(); return; }
+                    // the installed copy did not start: show why and offer a retry
+                    catch (Exception e) { error = e.Message; }
                 }
-                else { status.ForeColor = Error; status.Text = Localization.Choose("無法安裝：", "无法安装：") + error;
-                       start.Text = Localization.Choose("重試", "重试"); start.Enabled = true; }
+                status.ForeColor = Error; status.Text = Localization.Choose("無法安裝：", "无法安装：") + error;
+                start.Text = Localization.Choose("重試", "重试"); start.Enabled = true;
                 return;
             }
             // A replaced launcher takes precedence over the update result; this copy restarts it

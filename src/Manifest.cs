@@ -36,11 +36,12 @@ namespace MelneRio {
 					m.Version = line.Substring(8).Trim();
 				}
 				else if (line.StartsWith("notice ")) {
-					m.Notices.Add(line.Substring(7));
+					m.Notices.Add(line.Substring(7).TrimStart(' '));
 				}
 				else if (line.StartsWith("file ")) {
-					// Split into at most four parts, so the path itself may contain spaces.
-					string[] t = line.Split(new[] { ' ' }, 4);
+					// Split into at most four parts, so the path itself may contain spaces. A run of
+					// spaces between fields, as in the aligned example above, counts as one.
+					string[] t = line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
 					if (t.Length != 4 || t[1].Length != 64) {
 						throw new InvalidDataException("bad manifest line: " + line);
 					}

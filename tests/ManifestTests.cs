@@ -6,11 +6,12 @@ namespace MelneRio.Tests {
 		private const string Hash = "AB34567890abcdef1234567890abcdef1234567890abcdef1234567890abcdef";
 
 		[Fact]
-		public void ParseReadsVersionNoticesAndFilesAcrossCommentsAndCrlf() {
-			Manifest m = Manifest.Parse("# version 0\r\nversion  2026.05.21\r\nnotice 公告 一\r\n\r\nother x\r\nfile " + Hash + " 12 data/a b.pak\r\n");
+		public void ParseReadsVersionNoticesAndFilesAcrossCommentsCrlfAndAlignedFields() {
+			Manifest m = Manifest.Parse("# version 0\r\nversion  2026.05.21\r\nnotice   公告 一\r\n\r\nother x\r\nfile " + Hash + " 12 data/a b.pak\r\nfile     " + Hash + "  3  c  d\n");
 			Assert.Equal("2026.05.21", m.Version);
 			Assert.Equal(new[] { "公告 一" }, m.Notices);
-			Entry e = Assert.Single(m.Files);
+			Assert.Equal("c  d", m.Files[1].Path);
+			Entry e = m.Files[0];
 			Assert.Equal("data/a b.pak", e.Path);
 			Assert.Equal(12, e.Size);
 			Assert.Equal(Hash.ToLowerInvariant(), e.Hash);
