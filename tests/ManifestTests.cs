@@ -10,6 +10,7 @@ namespace MelneRio.Tests {
 			Manifest m = Manifest.Parse("# version 0\r\nversion  2026.05.21\r\nnotice   公告 一\r\n\r\nother x\r\nfile " + Hash + " 12 data/a b.pak\r\nfile     " + Hash + "  3  c  d\n");
 			Assert.Equal("2026.05.21", m.Version);
 			Assert.Equal(new[] { "公告 一" }, m.Notices);
+			Assert.Equal(2, m.Files.Count);
 			Assert.Equal("c  d", m.Files[1].Path);
 			Entry e = m.Files[0];
 			Assert.Equal("data/a b.pak", e.Path);
