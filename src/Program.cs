@@ -25,12 +25,12 @@ namespace MelneRio
             u.GameExe=cfg.ContainsKey("game")?cfg["game"]:"MelneRio.exe";
             u.Log=Path.Combine(dir,"launcher.log");
             string site=cfg.ContainsKey("site")?cfg["site"]:"https://game-site.example/";
-            int pv=Array.IndexOf(args,"--preview");
-            if(pv>=0){
+            int previewArg=Array.IndexOf(args,"--preview");
+            if(previewArg>=0){
                 Localization.Detect(dir);
                 if(Array.IndexOf(args,"--simplified")>=0)Localization.Simplified=true;
                 // A missing or unknown mode falls back to "ready".
-                string mode=pv+1<args.Length?args[pv+1]:"ready";if(mode!="updating"&&mode!="error"&&mode!="install")mode="ready";
+                string mode=previewArg+1<args.Length?args[previewArg+1]:"ready";if(mode!="updating"&&mode!="error"&&mode!="install")mode="ready";
                 // Ignored where user32 lacks this entry point.
                 try{SetProcessDPIAware();}catch(EntryPointNotFoundException){}
                 Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
@@ -40,15 +40,15 @@ namespace MelneRio
             // so startup goes on.
             try{File.Delete(Application.ExecutablePath+".old");}catch(Exception){}
             Localization.Detect(dir);
-            int io=Array.IndexOf(args,"--install");
-            if(io>=0)
+            int installArg=Array.IndexOf(args,"--install");
+            if(installArg>=0)
             {
                 try
                 {
                     // The next argument is the target only if it is not another flag.
-                    string target=io+1<args.Length&&!args[io+1].StartsWith("--")?args[io+1]:"C:\\Games\\MelneRioBeta";
-                    bool wouldErase;
-                    string checkErr=Installer.Check(target,out wouldErase);
+                    string target=installArg+1<args.Length&&!args[installArg+1].StartsWith("--")?args[installArg+1]:"C:\\Games\\MelneRioBeta";
+                    bool nonAscii;
+                    string checkErr=Installer.Check(target,out nonAscii);
                     if(checkErr!=null)throw new IOException(checkErr);
                     // From here on the updater works and logs inside the install target, not
                     // beside the launcher.
