@@ -150,10 +150,10 @@ namespace MelneRio {
 		/// <summary>The name of a link among the game folder and its top folders, or null.</summary>
 		private static string LinkedFolder(string dir, Manifest manifest) {
 			List<string> tops = new List<string>();
-			DirectoryInfo me = new DirectoryInfo(dir);
+			DirectoryInfo folder = new DirectoryInfo(dir);
 			// The game folder itself is checked first.
-			if (me.Exists && (me.Attributes & FileAttributes.ReparsePoint) != 0) {
-				return me.Name;
+			if (folder.Exists && (folder.Attributes & FileAttributes.ReparsePoint) != 0) {
+				return folder.Name;
 			}
 			foreach (Entry e in manifest.Files) {
 				int slash = e.Path.IndexOf('/');
@@ -264,13 +264,13 @@ namespace MelneRio {
 						byte[] buf = new byte[1 << 16];
 						long got = 0;
 						int n;
-						DateTime last2 = DateTime.MinValue;
+						DateTime lastReport = DateTime.MinValue;
 						while ((n = body.Read(buf, 0, buf.Length)) > 0) {
 							o.Write(buf, 0, n);
 							got += n;
 							// Progress is reported at most every 100 ms.
-							if ((DateTime.Now - last2).TotalMilliseconds > 100) {
-								last2 = DateTime.Now;
+							if ((DateTime.Now - lastReport).TotalMilliseconds > 100) {
+								lastReport = DateTime.Now;
 								// A total of zero counts as complete rather than dividing by zero.
 								Report(label, 0.3 + 0.7 * (totalBytes > 0 ? (double)(doneBytes + got) / totalBytes : 1));
 							}
