@@ -50,8 +50,8 @@ namespace MelneRio {
 			string last = Path.GetFileName(picked.TrimEnd('\\'));
 			// The pick is kept as it is when it already is the game folder, so an existing install
 			// does not get nested one level deeper.
-			return last.Equals("MelneRioBeta", StringComparison.OrdinalIgnoreCase)
-			    || File.Exists(Path.Combine(picked, "MelneRio.exe")) ? picked : Path.Combine(picked, "MelneRioBeta");
+			return last.Equals(Channel.Folder, StringComparison.OrdinalIgnoreCase)
+			    || File.Exists(Path.Combine(picked, "MelneRio.exe")) ? picked : Path.Combine(picked, Channel.Folder);
 		}
 
 		/// <summary>The folders the game writes into by itself.</summary>

@@ -166,7 +166,7 @@ namespace MelneRio
             if (install)
             {
                 notice.Visible = false;        // replaced by the folder picker
-                pathBox.Text = @"C:\Games\MelneRioBeta";
+                pathBox.Text = Installer.DefaultDir;
                 pathBox.Bounds = Box(58, 343, 288, 28);
                 pathBox.BackColor = Color.FromArgb(23, 31, 43);
                 pathBox.ForeColor = Ink;
@@ -490,7 +490,7 @@ namespace MelneRio
                 if (error == null)
                 {
                     // hand off to the installed copy
-                    try { Process.Start(new ProcessStartInfo(Path.Combine(updater.Dir, "CalneLio.exe"))
+                    try { Process.Start(new ProcessStartInfo(Path.Combine(updater.Dir, Installer.Exe))
                                         { WorkingDirectory = updater.Dir }); Close(); return; }
                     // the installed copy did not start: show why and offer a retry
                     catch (Exception e) { error = e.Message; }

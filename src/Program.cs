@@ -46,7 +46,7 @@ namespace MelneRio
                 try
                 {
                     // The next argument is the target only if it is not another flag.
-                    string target=installArg+1<args.Length&&!args[installArg+1].StartsWith("--")?args[installArg+1]:"C:\\Games\\MelneRioBeta";
+                    string target=installArg+1<args.Length&&!args[installArg+1].StartsWith("--")?args[installArg+1]:Installer.DefaultDir;
                     bool nonAscii;
                     string checkErr=Installer.Check(target,out nonAscii);
                     if(checkErr!=null)throw new IOException(checkErr);
